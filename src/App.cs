@@ -646,7 +646,7 @@ internal static class App {
     bar.MouseMove += (s, e) => { if (bar.IsMouseCaptured) Move(e); };
     // Releasing the button applies the final position at once instead of waiting for the next
     // frame.
-    bar.MouseLeftButtonUp += (s, e) => { Move(e); Flush(); bar.ReleaseMouseCapture(); };
+    bar.MouseLeftButtonUp += (s, e) => { if (!bar.IsMouseCaptured) return; Move(e); Flush(); bar.ReleaseMouseCapture(); };
     bar.LostMouseCapture += (_, __) => { Flush(); Sync(); };
     w.PreviewKeyDown += (s, e) => {
       if (e.Key == Key.O && Keyboard.Modifiers == ModifierKeys.Control && !busy) {

@@ -237,10 +237,10 @@ internal static class App {
     // motion is off; FillBehavior.Stop then returns it to that base value when the fade ends.
     el.BeginAnimation(UIElement.OpacityProperty, null);
     if (!MotionEnabled()) return;
-    var a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(180));
-    a.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
-    a.FillBehavior = FillBehavior.Stop;
-    el.BeginAnimation(UIElement.OpacityProperty, a);
+    var anim = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(180));
+    anim.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
+    anim.FillBehavior = FillBehavior.Stop;
+    el.BeginAnimation(UIElement.OpacityProperty, anim);
   }
 
   static bool MotionEnabled() {
@@ -608,8 +608,8 @@ internal static class App {
     w.Closing += (s, e) => e.Cancel = busy;
     B("choose").Click += (_, __) => B("open").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
     B("open").Click += (_, __) => {
-      var d = new Microsoft.Win32.OpenFileDialog { Filter = "Video|*.mp4;*.mov;*.m4v;*.wmv;*.avi;*.mkv|All files|*.*" };
-      if (d.ShowDialog(w) == true) Load(d.FileName);
+      var o = new Microsoft.Win32.OpenFileDialog { Filter = "Video|*.mp4;*.mov;*.m4v;*.wmv;*.avi;*.mkv|All files|*.*" };
+      if (o.ShowDialog(w) == true) Load(o.FileName);
     };
     v.MediaOpened += (_, __) => {
       if (!v.NaturalDuration.HasTimeSpan) return;

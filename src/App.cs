@@ -83,7 +83,7 @@ internal static class App {
   /// and in the "defaults" handler both select Charcoal, White, Segoe UI, On and Show.
   /// </summary>
   static readonly int[] values = {0, 0, 1, 1, 0};
-  static readonly Button[] choices = new Button[5];
+  static readonly Button[] choices = new Button[labels.Length];
   /// <summary>
   /// The background defined in XAML, captured in Configure so that Background index 0 can restore
   /// it.
@@ -350,7 +350,7 @@ internal static class App {
     // Motion index 0 (System) gives null, 1 (On) gives true and 2 (Off) gives false.
     w.FontFamily = new FontFamily(options[2][values[2]]); motionOverride = values[3] == 0 ? (bool?) null
       : values[3] == 1; Get<Canvas>("wave").Visibility = values[4] == 0 ? Visibility.Visible : Visibility.Hidden;
-    for (int n = 0; n < 5; n++) {
+    for (int n = 0; n < labels.Length; n++) {
       choices[n].Content = options[n][values[n]] + "  ›";
       AutomationProperties.SetName(choices[n], labels[n] + ", " + options[n][values[n]] + ", change");
     }
@@ -371,13 +371,13 @@ internal static class App {
       // A missing file or folder raises an IOException subclass, which is ignored so the defaults
       // stay.
       var saved = File.ReadAllText(config).Split(',');
-      for (int n = 0; n < Math.Min(5, saved.Length); n++) {
+      for (int n = 0; n < Math.Min(values.Length, saved.Length); n++) {
         // Only in-range numbers are taken; an entry such as "7" or "x" leaves that setting at its
         // default.
         int x; if (int.TryParse(saved[n], out x) && x >= 0 && x < options[n].Length) values[n] = x;
       }
     } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    for (int n = 0; n < 5; n++) {
+    for (int n = 0; n < labels.Length; n++) {
       // index is copied so each click handler uses its own row rather than the loop variable.
       var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) }; int index = n;
       var b = choices[n] = new Button { MinWidth = 124, ToolTip = "Click to cycle through options" };
@@ -391,7 +391,7 @@ internal static class App {
       Get<StackPanel>(n < 3 ? "options" : "personal").Children.Add(row);
     }
     B("defaults").Click += (_, __) => {
-      Array.Clear(values, 0, 5); values[2] = 1; values[3] = 1; Apply(true);
+      Array.Clear(values, 0, values.Length); values[2] = 1; values[3] = 1; Apply(true);
     };
     Apply(false);
     // WPF also routes drag events through out-of-app windows while the pointer is between targets.

@@ -550,8 +550,7 @@ internal static class App {
   static void Move(MouseEventArgs e) {
     // Converts the pointer x into seconds; while the mouse is captured this can fall outside the
     // range from 0 to d, and Seek and Mark clamp it.
-    double x = e.GetPosition(bar).X / bar.ActualWidth * d;
-    Queue(x);
+    Queue(e.GetPosition(bar).X / bar.ActualWidth * d);
   }
 
   static void Load(string path) {
